@@ -104,7 +104,10 @@ static object Run(Session session, string sql)
 
 	using NpgsqlConnection connection = session.Open(database);
 	using NpgsqlCommand command = new NpgsqlCommand(sql, connection);
-	command.Parameters.AddWithValue("database", (object)database ?? DBNull.Value);
+	if (show.Success)
+	{
+		command.Parameters.AddWithValue("database", database ?? session.ConnectionString.Database);
+	}
 	using NpgsqlDataReader reader = command.ExecuteReader();
 	List<object> rowtype = new List<object>();
 	for (int i = 0; i < reader.FieldCount; i++)
