@@ -116,11 +116,10 @@ namespace Infragistics.ReportPlus.DataLayer.Engine
 	}
 
 	/// <summary>
-	/// The fields of a dataset.
+	/// What the host knows of a dataset. No job reads any of it, so it holds nothing.
 	/// </summary>
 	public class DatasetMetadata
 	{
-		public List<DatasetField> Fields { get; set; } = new List<DatasetField>();
 	}
 
 	/// <summary>
@@ -210,12 +209,13 @@ namespace Infragistics.ReportPlus.DataLayer.Engine
 					for (int i = 0; i < fields.Count; i++)
 					{
 						object value = reader.GetValue(i);
-						double? number = value is DBNull ? null : TypeHelperObject.ConvertToNullableDouble(value);
-						if (value is DBNull || (fields[i].DataType == DashboardDataType.Number && number == null))
+						bool isNumber = fields[i].DataType == DashboardDataType.Number;
+						double? number = isNumber && !(value is DBNull) ? TypeHelperObject.ConvertToNullableDouble(value) : null;
+						if (value is DBNull || (isNumber && number == null))
 						{
 							row.SetNullValue(i);
 						}
-						else if (fields[i].DataType == DashboardDataType.Number)
+						else if (isNumber)
 						{
 							row.SetNumericValue(i, number.Value);
 						}
