@@ -123,7 +123,8 @@ namespace Infragistics.ReportPlus.DataLayer.Providers.Snowflake
 
         protected override string VisitToday(DatasetQueryFunctionNode node, Stack<object> stack, DataLayerErrorBlock errorHandler)
         {
-            return "CONVERT_TIMEZONE('UTC', CURRENT_DATE())::timestamp_ntz";
+            // The date of NOW, at midnight, so TODAY is the same on every session time zone.
+            return "CONVERT_TIMEZONE('UTC', CURRENT_TIMESTAMP())::date::timestamp_ntz";
         }
 
         protected override string VisitMonthName(DatasetQueryFunctionNode node, Stack<object> stack, DataLayerErrorBlock errorHandler)
@@ -396,9 +397,9 @@ namespace Infragistics.ReportPlus.DataLayer.Providers.Snowflake
             // Reversed order, so parameters[0] is the formula's second argument, the upper bound.
             var high = parameters[0];
             var low = parameters[1];
-            // FLOOR(low + u*(high-low)) with u in [0,1). RANDBETWEEN(1,10) gives 1 to 9, and 10
-            // only when u is exactly 1.
-            return "FLOOR((" + low + ") + UNIFORM(0::float, 1::float, RANDOM()) * ((" + high + ")-(" + low + ")))";
+            // FLOOR(low + u*(high-low+1)) with u from 0 to 1, capped at high for u of exactly 1.
+            // RANDBETWEEN(1,10) gives each of 1 to 10.
+            return "LEAST((" + high + "), FLOOR((" + low + ") + UNIFORM(0::float, 1::float, RANDOM()) * ((" + high + ")-(" + low + ")+1)))";
         }
 
         protected override string VisitMid(DatasetQueryFunctionNode node, Stack<object> stack, DataLayerErrorBlock errorHandler)
