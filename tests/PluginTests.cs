@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Jobs 1 to 3: registering the plug-in, the data-source settings and the provider's metadata.
+	/// Registering the plug-in, the data-source settings and the provider's metadata.
 	/// </summary>
 	public class PluginTests
 	{

@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Job 9 and the SQL rules that jobs 7 to 9 rest on: table names, date buckets and the
-	/// visitor's translations.
+	/// Calculated fields and the SQL rules that loading and aggregating rest on: table names, date
+	/// buckets and the visitor's translations.
 	/// </summary>
 	public class QueryTests
 	{

@@ -18,8 +18,8 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Jobs 4 to 8 through the real connector and the stand-in for the Snowflake service, which
-	/// stubs/start-warehouse.sh starts with the sample data.
+	/// Connecting, browsing, loading and aggregating through the real connector and the stand-in for
+	/// the Snowflake service, which stubs/start-warehouse.sh starts with the sample data.
 	/// </summary>
 	public class WarehouseTests
 	{

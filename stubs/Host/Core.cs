@@ -55,7 +55,7 @@ namespace Infragistics
 namespace Infragistics.Common
 {
 	/// <summary>
-	/// Statistics of a stored dataset. No job reads any, so it holds nothing.
+	/// Statistics of a stored dataset. The plug-in reads none, so it holds nothing.
 	/// </summary>
 	public class DatasetStats
 	{

@@ -62,7 +62,7 @@ namespace Infragistics.ReportPlus.DataLayer.Api.Dataset
 namespace Infragistics.ReportPlus.DataLayer.Providers.Composite.Cql
 {
 	/// <summary>
-	/// A parsed CQL statement. No job builds one.
+	/// A parsed CQL statement. The plug-in builds none.
 	/// </summary>
 	public class CqlSelectStatementNode
 	{
@@ -116,7 +116,7 @@ namespace Infragistics.ReportPlus.DataLayer.Engine
 	}
 
 	/// <summary>
-	/// What the host knows of a dataset. No job reads any of it, so it holds nothing.
+	/// What the host knows of a dataset. The plug-in reads none of it, so it holds nothing.
 	/// </summary>
 	public class DatasetMetadata
 	{
