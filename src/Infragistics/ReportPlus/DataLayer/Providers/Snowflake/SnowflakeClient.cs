@@ -219,8 +219,7 @@ namespace Infragistics.ReportPlus.DataLayer.Providers.Snowflake
                                 for (int i = 0; i < fieldCount; i++)
                                 {
                                     object value = reader[i];
-                                    object objData = (value == null || value is DBNull) ? "" : value;
-                                    rowData.Add(objData);
+                                    rowData.Add((value == null || value is DBNull) ? "" : value);
                                 }
                                 data.Add(rowData);
                             }

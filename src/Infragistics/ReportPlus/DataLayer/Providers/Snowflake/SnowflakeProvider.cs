@@ -44,8 +44,7 @@ namespace Infragistics.ReportPlus.DataLayer.Providers.Snowflake
 		protected override ISqlClient CreateClient(BaseDataSource ds, BaseDataSourceItem dsItem)
 		{
 			var snowflakeClient = new SnowflakeClient();
-			var database = SnowflakeProviderModel.Database(ds, dsItem);
-			snowflakeClient.Database = database;
+			snowflakeClient.Database = SnowflakeProviderModel.Database(ds, dsItem);
 			return snowflakeClient;
 		}
 
@@ -131,9 +130,8 @@ namespace Infragistics.ReportPlus.DataLayer.Providers.Snowflake
 		{
 			// The cast requires that CreateClient produced the client; any other ISqlClient throws
 			// InvalidCastException.
-			var ret = new SnowflakeAggregationDatasetStorage(context, userContext, tableName, (SnowflakeClient)client, metadata, 
+			return new SnowflakeAggregationDatasetStorage(context, userContext, tableName, (SnowflakeClient)client, metadata, 
 				ds, dsItem);
-			return ret;
 		}
 	}
 }
